@@ -26,8 +26,7 @@ namespace Galviro.Script.Expression
         [JSFunction(JSFunctionAttributeEnum.HasStackFrame)]
         public static object Eval(object expression, bool @unsafe)
         {
-            object stackFrameForStaticMethod = null;
-            RuntimeTypeHandle typeHandle = typeof(InternalEvaluator).TypeHandle;
+            object returnValue = null;
             // The slot indices 0..2 are the positions in localVars that are written before
             // evaluation and read back afterwards.
             JSLocalField[] fields = new JSLocalField[]
@@ -36,56 +35,56 @@ namespace Galviro.Script.Expression
                 new JSLocalField("unsafe", typeof(bool).TypeHandle, 1),
                 new JSLocalField("return value", typeof(object).TypeHandle, 2)
             };
-            VsaEngine engineWithType = VsaEngine.CreateEngineWithType(typeof(InternalEvaluator).TypeHandle);
+            VsaEngine engine = VsaEngine.CreateEngineWithType(typeof(InternalEvaluator).TypeHandle);
             // The pushed frame must be popped in finally, or a throwing expression would leave it
             // on the engine's scope stack.
-            StackFrame.PushStackFrameForStaticMethod(typeHandle, fields, engineWithType);
+            StackFrame.PushStackFrameForStaticMethod(typeof(InternalEvaluator).TypeHandle, fields, engine);
             try
             {
                 if (@unsafe)
                 {
                     // The parameters are copied into the frame so the evaluated code can see them,
                     // and read back afterwards because the script may have reassigned them.
-                    Object[] localVars = ((StackFrame)engineWithType.ScriptObjectStackTop()).localVars;
+                    Object[] localVars = ((StackFrame)engine.ScriptObjectStackTop()).localVars;
                     localVars[0] = expression;
                     localVars[1] = @unsafe;
-                    localVars[2] = stackFrameForStaticMethod;
+                    localVars[2] = returnValue;
                     // The two-argument overload is the unrestricted mode; the else branch passes
                     // null as the extra argument.
-                    object obj = Microsoft.JScript.Eval.JScriptEvaluate(expression, engineWithType);
-                    localVars = ((StackFrame)engineWithType.ScriptObjectStackTop()).localVars;
+                    object result = Microsoft.JScript.Eval.JScriptEvaluate(expression, engine);
+                    localVars = ((StackFrame)engine.ScriptObjectStackTop()).localVars;
                     expression = localVars[0];
                     @unsafe = Microsoft.JScript.Convert.ToBoolean(localVars[1], false);
-                    stackFrameForStaticMethod = localVars[2];
+                    returnValue = localVars[2];
                     // The result of the evaluation replaces whatever the script left in the return
                     // slot.
-                    stackFrameForStaticMethod = obj;
+                    returnValue = result;
                 }
                 else
                 {
-                    Object[] localVars2 = ((StackFrame)engineWithType.ScriptObjectStackTop()).localVars;
+                    Object[] localVars2 = ((StackFrame)engine.ScriptObjectStackTop()).localVars;
                     localVars2[0] = expression;
                     localVars2[1] = @unsafe;
-                    localVars2[2] = stackFrameForStaticMethod;
-                    object obj2 = Microsoft.JScript.Eval.JScriptEvaluate(expression, null, engineWithType);
-                    localVars2 = ((StackFrame)engineWithType.ScriptObjectStackTop()).localVars;
+                    localVars2[2] = returnValue;
+                    object result = Microsoft.JScript.Eval.JScriptEvaluate(expression, null, engine);
+                    localVars2 = ((StackFrame)engine.ScriptObjectStackTop()).localVars;
                     expression = localVars2[0];
                     @unsafe = Microsoft.JScript.Convert.ToBoolean(localVars2[1], false);
-                    stackFrameForStaticMethod = localVars2[2];
-                    stackFrameForStaticMethod = obj2;
+                    returnValue = localVars2[2];
+                    returnValue = result;
                 }
                 // The final values are written back so the frame matches the returned result until
                 // it is popped.
-                Object[] localVars3 = ((StackFrame)engineWithType.ScriptObjectStackTop()).localVars;
+                Object[] localVars3 = ((StackFrame)engine.ScriptObjectStackTop()).localVars;
                 localVars3[0] = expression;
                 localVars3[1] = @unsafe;
-                localVars3[2] = stackFrameForStaticMethod;
+                localVars3[2] = returnValue;
             }
             finally
             {
-                engineWithType.PopScriptObject();
+                engine.PopScriptObject();
             }
-            return stackFrameForStaticMethod;
+            return returnValue;
         }
 
         /// <summary>
@@ -95,34 +94,33 @@ namespace Galviro.Script.Expression
         [JSFunction(JSFunctionAttributeEnum.HasStackFrame)]
         public static object Eval(object expression)
         {
-            object stackFrameForStaticMethod = null;
-            RuntimeTypeHandle typeHandle = typeof(InternalEvaluator).TypeHandle;
+            object returnValue = null;
             JSLocalField[] fields = new JSLocalField[]
             {
                 new JSLocalField("expression", typeof(object).TypeHandle, 0),
                 new JSLocalField("return value", typeof(object).TypeHandle, 1)
             };
-            VsaEngine engineWithType = VsaEngine.CreateEngineWithType(typeof(InternalEvaluator).TypeHandle);
-            StackFrame.PushStackFrameForStaticMethod(typeHandle, fields, engineWithType);
+            VsaEngine engine = VsaEngine.CreateEngineWithType(typeof(InternalEvaluator).TypeHandle);
+            StackFrame.PushStackFrameForStaticMethod(typeof(InternalEvaluator).TypeHandle, fields, engine);
             try
             {
-                Object[] localVars = ((StackFrame)engineWithType.ScriptObjectStackTop()).localVars;
+                Object[] localVars = ((StackFrame)engine.ScriptObjectStackTop()).localVars;
                 localVars[0] = expression;
-                localVars[1] = stackFrameForStaticMethod;
-                object obj = Microsoft.JScript.Eval.JScriptEvaluate(expression, null, engineWithType);
-                localVars = ((StackFrame)engineWithType.ScriptObjectStackTop()).localVars;
+                localVars[1] = returnValue;
+                object result = Microsoft.JScript.Eval.JScriptEvaluate(expression, null, engine);
+                localVars = ((StackFrame)engine.ScriptObjectStackTop()).localVars;
                 expression = localVars[0];
-                stackFrameForStaticMethod = localVars[1];
-                stackFrameForStaticMethod = obj;
-                Object[] localVars2 = ((StackFrame)engineWithType.ScriptObjectStackTop()).localVars;
+                returnValue = localVars[1];
+                returnValue = result;
+                Object[] localVars2 = ((StackFrame)engine.ScriptObjectStackTop()).localVars;
                 localVars2[0] = expression;
-                localVars2[1] = stackFrameForStaticMethod;
+                localVars2[1] = returnValue;
             }
             finally
             {
-                engineWithType.PopScriptObject();
+                engine.PopScriptObject();
             }
-            return stackFrameForStaticMethod;
+            return returnValue;
         }
 
         public InternalEvaluator()
