@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 public class GalviroGlobalScope : GlobalScope
 {
     public GalviroGlobalScope(GlobalScope e)
-        : base(e, ((ScriptObject)e).engine)
+        : base(e, e.engine)
     {
 
     }

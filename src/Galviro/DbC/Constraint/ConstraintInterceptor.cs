@@ -1,10 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Reflection;
-using System.Runtime.Remoting.Messaging;
 using Galviro.Aop.Interceptor;
 using Galviro.Aop.JoinPoint;
-using Galviro.DbC.Constraint;
 
 namespace Galviro.DbC.Constraint {
 	/// <summary>
@@ -22,10 +20,10 @@ namespace Galviro.DbC.Constraint {
 			InvariantConditionAttribute invariant = (InvariantConditionAttribute)Attribute.GetCustomAttribute(invocation.Target.GetType(), typeof(InvariantConditionAttribute), true);
 			
 			// ‘ÎÛ‚Ìƒƒ\ƒbƒh‚ÉŠÜ‚Ü‚ê‚Ä‚¢‚éMìŒÀ‚ğæ“¾
-			PreConditionAttribute preCondition = (PreConditionAttribute)Attribute.GetCustomAttribute(((IMethodMessage)invocation.Message).MethodBase, typeof(PreConditionAttribute), true);
+			PreConditionAttribute preCondition = (PreConditionAttribute)Attribute.GetCustomAttribute(invocation.Message.MethodBase, typeof(PreConditionAttribute), true);
 			
 			// ‘ÎÛ‚Ìƒƒ\ƒbƒh‚ÉŠÜ‚Ü‚ê‚Ä‚¢‚éŒãŒÀ‚ğæ“¾
-			PostConditionAttribute postCondition = (PostConditionAttribute)Attribute.GetCustomAttribute(((IMethodMessage)invocation.Message).MethodBase, typeof(PostConditionAttribute), true);
+			PostConditionAttribute postCondition = (PostConditionAttribute)Attribute.GetCustomAttribute(invocation.Message.MethodBase, typeof(PostConditionAttribute), true);
 			
 			// Contract‚ÉŠÜ‚Ü‚ê‚éŒÀ—Í‚ğ’²‚×‚é
 			// bool‚ª•Ô‹p‚³‚ê‚éŒÀ‚èAtrue‚Å‚ ‚é‚±‚Æ‚ğŸ’ò‚·‚é
